@@ -901,7 +901,8 @@ namespace MagickaServer.Client.Implementation
             logger.LogInfo("SendCloudData");
             if (!IsConnected)
             {
-                host.Fail(Error.Default, null);
+                if (host != null)
+                    host.Fail(Error.Default, null);
                 return null;
             }
             logger.LogInfo("SendCloudData:IsConnected");
@@ -935,7 +936,8 @@ namespace MagickaServer.Client.Implementation
             logger.LogInfo("GetCloudData");
             if (!IsConnected)
             {
-                host.Fail(Error.Default, null);
+                if (host != null)
+                    host.Fail(Error.Default, null);
                 return null;
             }
             logger.LogInfo("GetCloudData:IsConnected");
