@@ -35,13 +35,11 @@ namespace MatchmakingServer
         string newestGameVersion;
         TcpListener listener;
         HttpListener statisticsListener;
-        bool stopped;
         /// <summary>
         /// Guards all the state below; replies are also sent under it.
         /// </summary>
         object gate = new object();
         Dictionary<string, Account> accounts = new Dictionary<string, Account>();
-        List<Connection> connections = new List<Connection>();
         List<RoomData> rooms = new List<RoomData>();
         List<string> reports = new List<string>();
         long lastAccountId;
@@ -78,18 +76,6 @@ namespace MatchmakingServer
             StartThread(AcceptReports);
         }
 
-        public void Stop()
-        {
-            lock (this.gate)
-            {
-                this.stopped = true;
-                this.listener.Stop();
-                this.statisticsListener.Close();
-                foreach (Connection connection in this.connections)
-                    connection.Client.Close();
-            }
-        }
-
         static void StartThread(ThreadStart start)
         {
             Thread thread = new Thread(start);
@@ -99,54 +85,27 @@ namespace MatchmakingServer
 
         void AcceptConnections()
         {
-            try
+            while (true)
             {
-                while (true)
-                {
-                    Connection connection = new Connection();
-                    connection.Client = this.listener.AcceptTcpClient();
-                    lock (this.gate)
-                    {
-                        if (this.stopped)
-                        {
-                            connection.Client.Close();
-                            return;
-                        }
-                        this.connections.Add(connection);
-                    }
-                    StartThread(delegate() { Serve(connection); });
-                }
-            }
-            catch (SocketException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
+                Connection connection = new Connection();
+                connection.Client = this.listener.AcceptTcpClient();
+                StartThread(delegate() { Serve(connection); });
             }
         }
 
         void AcceptReports()
         {
-            try
+            while (true)
             {
-                while (true)
+                HttpListenerContext context = this.statisticsListener.GetContext();
+                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                Console.WriteLine("Statistics: " + body);
+                lock (this.gate)
                 {
-                    HttpListenerContext context = this.statisticsListener.GetContext();
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    Console.WriteLine("Statistics: " + body);
-                    lock (this.gate)
-                    {
-                        this.reports.Add(body);
-                    }
-                    context.Response.StatusCode = 200;
-                    context.Response.Close();
+                    this.reports.Add(body);
                 }
-            }
-            catch (HttpListenerException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
+                context.Response.StatusCode = 200;
+                context.Response.Close();
             }
         }
 
@@ -180,7 +139,6 @@ namespace MatchmakingServer
             }
             lock (this.gate)
             {
-                this.connections.Remove(connection);
                 if (connection.Account != null && connection.Account.Connection == connection)
                     connection.Account.Connection = null;
                 connection.Client.Close();
