@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 using Example;
 using MagickaServer.Client.Implementation;
@@ -128,6 +129,17 @@ namespace MagickaServer.Client.Tests
             {
                 return room.Id != oldRoomId && room.FreeSlots == 3 && host.RunningStatus == HostRunningStatus.GameRunning;
             }));
+        }
+
+        [Fact]
+        public void HeartbeatKeepsThePendingReply()
+        {
+            matchmakingHost.CreateGame(account, version, IPAddress.Loopback, IPAddress.Loopback, Region.Europe, false);
+            Assert.True(Harness.Run(delegate { return matchmakingHost.Status == MatchmakingHostStatus.Done; }, peer.Tick));
+            matchmakingHost.ChangeState(RoomState.Playing);
+            peer.HeartbeatRoom(matchmakingHost.RoomId);
+            Assert.True(Harness.Run(delegate { return matchmakingHost.Status == MatchmakingHostStatus.Done; }, peer.Tick));
+            Assert.Equal(Result.Success, matchmakingHost.Result);
         }
 
         [Fact]

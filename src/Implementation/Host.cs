@@ -289,8 +289,6 @@ namespace MagickaServer.Client.Implementation
                 messages[0].Value();
                 return;
             }
-            // A heartbeat takes the message ID that a pending reply must echo, so it goes out only
-            // while no reply is awaited.
             heartbeatTime += deltaTime;
             if (heartbeatTime >= HeartbeatSeconds)
             {

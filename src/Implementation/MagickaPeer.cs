@@ -103,8 +103,7 @@ namespace MagickaServer.Client.Implementation
         void Shutdown(StatusCode statusCode)
         {
             // The pending operation is mapped to a Fail on whichever party started it, with true
-            // at key 1 and the status code at key 2. AddJerkOrGentleman has no case here, so its
-            // caller only sees the state cleared by Shutdown().
+            // at key 1 and the status code at key 2.
             if (WaitingForResponse)
             {
                 switch (currentAction)
@@ -151,6 +150,7 @@ namespace MagickaServer.Client.Implementation
                     case ActionType.UpdateSlots:
                     case ActionType.ChangeState:
                     case ActionType.RebuildRoom:
+                    case ActionType.AddJerkOrGentleman:
                         if (host != null)
                             host.Fail(Error.Default,
                                         new Dictionary<byte, object>(){
@@ -210,8 +210,8 @@ namespace MagickaServer.Client.Implementation
 
         /// <summary>
         /// Replies must echo the ID most recently issued, not the ID of the request they answer.
-        /// Any send that calls GetNextMessageID before the reply arrives, such as HeartbeatRoom,
-        /// makes that reply fail this check.
+        /// Any send that calls GetNextMessageID before the reply arrives makes that reply fail this
+        /// check; HeartbeatRoom therefore sends the current ID without advancing it.
         /// </summary>
         bool ValidMessageID(byte messageID)
         {
@@ -254,6 +254,10 @@ namespace MagickaServer.Client.Implementation
                 throw new InvalidOperationException("Operation " + currentAction + " is already in progress.");
 
             this.account = (IAccountInternal)account;
+            if (photonPeer != null)
+                photonPeer.Disconnect();
+            if (peerListener != null)
+                peerListener.Shutdown();
             peerListener = new Listener(this.logger, this, true);
             
             photonPeer = new PhotonPeer(peerListener, ConnectionProtocol.Tcp);
@@ -318,6 +322,10 @@ namespace MagickaServer.Client.Implementation
                 throw new InvalidOperationException("Operation " + currentAction + " is already in progress.");
 
             this.account = (IAccountInternal)account;
+            if (photonPeer != null)
+                photonPeer.Disconnect();
+            if (peerListener != null)
+                peerListener.Shutdown();
             peerListener = new Listener(this.logger, this, false);
 
             photonPeer = new PhotonPeer(peerListener, ConnectionProtocol.Tcp);
@@ -824,9 +832,9 @@ namespace MagickaServer.Client.Implementation
         }
 
         /// <summary>
-        /// This sends without setting currentAction, so it can go out while another operation
-        /// waits, but it still consumes a message ID. A failed heartbeat is reported to the
-        /// account, not to the host.
+        /// This sends without setting currentAction and without consuming a message ID, so it can
+        /// go out while another operation waits. A failed heartbeat is reported to the account,
+        /// not to the host.
         /// </summary>
         public void HeartbeatRoom(long roomId)
         {
@@ -834,7 +842,7 @@ namespace MagickaServer.Client.Implementation
                 return;
 
             Dictionary<byte, object> data = new Dictionary<byte, object>(){
-                {0, GetNextMessageID()},
+                {0, CurrentMessageID},
                 {1, roomId},
                 {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
                 {255, SessionId},
@@ -855,11 +863,13 @@ namespace MagickaServer.Client.Implementation
         }
 
         /// <summary>
-        /// Unlike the other room operations, this does not check for a pending operation and sends
-        /// no buddy or session ID. It needs host set by an earlier CreateGame.
+        /// Unlike the other room operations, this sends no buddy or session ID. It needs host set by
+        /// an earlier CreateGame.
         /// </summary>
         public void AddJerkOrGentleman(bool isJerk, AccountId account)
         {
+            if (WaitingForResponse)
+                throw new InvalidOperationException("Operation " + currentAction + " is already in progress.");
             logger.LogInfo("UpdateJerkOrGentleman");
             if (!IsConnected)
             {
