@@ -15,16 +15,16 @@ namespace MagickaServer.Client.Implementation
     /// </summary>
     class MagickaPeer : IMagickaPeer
     {
-        private byte __messageID;
+        private byte messageID;
         private byte GetNextMessageID()
         {
             // This is a pre-increment, so the first ID sent after construction is 1. Byte
             // arithmetic wraps unchecked, so after 255 the next ID is 0.
-            return __messageID = (byte)(__messageID + 1);
+            return messageID = (byte)(messageID + 1);
         }
         private byte CurrentMessageID
         {
-            get { return __messageID; }
+            get { return messageID; }
         }
 
         PhotonPeer photonPeer;
@@ -77,7 +77,7 @@ namespace MagickaServer.Client.Implementation
         }
         public MagickaPeer()
         {
-            this.__messageID = 0;
+            this.messageID = 0;
             this.ServerAddress = "203.0.113.10:4530";
             statistics = new Statistics();
         }
