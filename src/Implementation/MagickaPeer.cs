@@ -437,14 +437,14 @@ namespace MagickaServer.Client.Implementation
             Dictionary<byte, object> data = new Dictionary<byte, object>();
             {
                 data.Add(0, GetNextMessageID());
-                data.Add(1, (Dictionary<byte, object>)account.GetGentlemenList().ToDictionary());
-                data.Add(2, (Dictionary<byte, object>)account.GetJerkList().ToDictionary());
+                data.Add(1, account.GetGentlemenList().ToDictionary());
+                data.Add(2, account.GetJerkList().ToDictionary());
                 
                 data.Add(3, client.SearchRegion);
                 data.Add(4, client.GameVersion);
                 data.Add(5, client.RoomState);
 
-                data.Add(254, (Dictionary<byte, object>)account.BuddyId.ToDictionary());
+                data.Add(254, account.BuddyId.ToDictionary());
                 data.Add(255, SessionId);
             }
             SendOp(ClientMessages.QuickPlaySearch, data);
@@ -499,8 +499,8 @@ namespace MagickaServer.Client.Implementation
                 data = new Dictionary<byte, object>();
                 {
                     data.Add(0, GetNextMessageID());
-                    data.Add(1, (Dictionary<byte, object>)client.AccountToSearchFor.ToDictionary());
-                    data.Add(254, (Dictionary<byte, object>)account.BuddyId.ToDictionary());
+                    data.Add(1, client.AccountToSearchFor.ToDictionary());
+                    data.Add(254, account.BuddyId.ToDictionary());
                     data.Add(255, SessionId);
 
                 }
@@ -514,7 +514,7 @@ namespace MagickaServer.Client.Implementation
                 {
                     // Keys are the list index cast to byte, so at most 256 buddies fit. A 257th
                     // would wrap to key 0, and Add would throw on the duplicate.
-                    buddiesToSearchFor.Add((byte)i, (Dictionary<byte, object>)client.BuddiesToSearchFor[i].Id.ToDictionary());
+                    buddiesToSearchFor.Add((byte)i, client.BuddiesToSearchFor[i].Id.ToDictionary());
                 }
 
                 data = new Dictionary<byte, object>();
@@ -522,7 +522,7 @@ namespace MagickaServer.Client.Implementation
                     data.Add(0, GetNextMessageID());
                     data.Add(1, client.GameVersion);
                     data.Add(2, buddiesToSearchFor);
-                    data.Add(254, (Dictionary<byte, object>)account.BuddyId.ToDictionary());
+                    data.Add(254, account.BuddyId.ToDictionary());
                     data.Add(255, SessionId);
 
                 }
@@ -534,7 +534,7 @@ namespace MagickaServer.Client.Implementation
                 {
                     data.Add(0, GetNextMessageID());
                     data.Add(1, client.GameNameToSearchFor);
-                    data.Add(254, (Dictionary<byte, object>)account.BuddyId.ToDictionary());
+                    data.Add(254, account.BuddyId.ToDictionary());
                     data.Add(255, SessionId);
 
                 }
@@ -596,10 +596,10 @@ namespace MagickaServer.Client.Implementation
                 // The address is 4 bytes for IPv4 and 16 bytes for IPv6.
                 data.Add(4, this.host.PrivateIP.GetAddressBytes());
                 data.Add(5, this.host.Region);
-                data.Add(6, (Dictionary<byte, object>)account.GetGentlemenList().ToDictionary());
-                data.Add(7, (Dictionary<byte, object>)account.GetJerkList().ToDictionary());
+                data.Add(6, account.GetGentlemenList().ToDictionary());
+                data.Add(7, account.GetJerkList().ToDictionary());
 
-                data.Add(254, (Dictionary<byte, object>)account.BuddyId.ToDictionary());
+                data.Add(254, account.BuddyId.ToDictionary());
                 data.Add(255, SessionId);
             }
             logger.LogInfo("CreateGame MessageID " + CurrentMessageID);
@@ -660,7 +660,7 @@ namespace MagickaServer.Client.Implementation
             Dictionary<byte, object> data = new Dictionary<byte, object>(){
                 {0, GetNextMessageID()},
                 {1, roomId},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
 
@@ -669,7 +669,7 @@ namespace MagickaServer.Client.Implementation
                 // Players start at key 2, after the message ID and the room ID. Keys 254 and 255
                 // are already used, so at most 252 players fit. For example, 3 players take keys
                 // 2, 3 and 4, while a 253rd would land on 254 and Add would throw.
-                data.Add((byte)(i + 2), (Dictionary<byte, object>)players[i].ToDictionary());
+                data.Add((byte)(i + 2), players[i].ToDictionary());
             }
 
             if (joined)
@@ -763,7 +763,7 @@ namespace MagickaServer.Client.Implementation
                 {1, host.RoomId},
                 {2, numFreeSlots},
                 {3, numGentlemenSlots},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
             SendOp(ClientMessages.UpdateSlots, data);
@@ -803,7 +803,7 @@ namespace MagickaServer.Client.Implementation
                 {0, GetNextMessageID()},
                 {1, host.RoomId},
                 {2, (byte)roomState},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
             SendOp(ClientMessages.ChangeState, data);
@@ -844,7 +844,7 @@ namespace MagickaServer.Client.Implementation
             Dictionary<byte, object> data = new Dictionary<byte, object>(){
                 {0, CurrentMessageID},
                 {1, roomId},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
             SendOp(ClientMessages.HeartbeatRoom, data);
@@ -881,7 +881,7 @@ namespace MagickaServer.Client.Implementation
                 {0, GetNextMessageID()},
                 {1, host.RoomId},
                 {2, isJerk},
-                {3, (Dictionary<byte, object>)account.ToDictionary()},
+                {3, account.ToDictionary()},
             };
             SendOp(ClientMessages.AddJerkOrGentleman, data);
             currentAction = ActionType.AddJerkOrGentleman;
@@ -925,7 +925,7 @@ namespace MagickaServer.Client.Implementation
                 {2, account.Username},
                 {3, account.BuddyId.ToString()},
                 {4, hashedPassword},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
 
@@ -957,7 +957,7 @@ namespace MagickaServer.Client.Implementation
                 {1, account.Username},
                 {2, account.BuddyId.ToString()},
                 {3, hashedPassword},
-                {254, (Dictionary<byte, object>)account.BuddyId.ToDictionary()},
+                {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
 
