@@ -48,9 +48,7 @@ namespace MagickaServer.Client
 		{
 			// The false flag and the default room settings are fixed here, so every new host
 			// starts from the same room data.
-			MagickaHostData data = new MagickaHostData (RoomData.CreateDefault(),false);
-
-			return data;
+			return new MagickaHostData (RoomData.CreateDefault(),false);
 		}
 
 		public static IMatchmakingClient CreateMatchmakingClient(IMagickaPeer peer)

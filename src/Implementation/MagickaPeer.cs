@@ -563,8 +563,7 @@ namespace MagickaServer.Client.Implementation
             logger.LogInfo("Found " + (count - 1) + " rooms.");
             for (byte i = 1; i < count; i++)//Start at 1, because MessageId = 0
             {
-                MagickaHostData mhd = new MagickaHostData(new RoomData(data[i] as Dictionary<byte, object>), true);
-                roomList.Add(mhd);
+                roomList.Add(new MagickaHostData(new RoomData(data[i] as Dictionary<byte, object>), true));
             }
 
             if(error == Error.Success)
@@ -917,14 +916,13 @@ namespace MagickaServer.Client.Implementation
             }
             logger.LogInfo("SendCloudData:IsConnected");
 
-            string hashedPassword = account.HashedPassword;
             // Cloud requests carry no message ID at key 0. Replies are matched only through the
             // temporary listener below.
             Dictionary<byte, object> data = new Dictionary<byte, object>(){
                 {1, message},
                 {2, account.Username},
                 {3, account.BuddyId.ToString()},
-                {4, hashedPassword},
+                {4, account.HashedPassword},
                 {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
@@ -952,11 +950,10 @@ namespace MagickaServer.Client.Implementation
             }
             logger.LogInfo("GetCloudData:IsConnected");
 
-            string hashedPassword = account.HashedPassword;
             Dictionary<byte, object> data = new Dictionary<byte, object>(){
                 {1, account.Username},
                 {2, account.BuddyId.ToString()},
-                {3, hashedPassword},
+                {3, account.HashedPassword},
                 {254, account.BuddyId.ToDictionary()},
                 {255, SessionId},
             };
